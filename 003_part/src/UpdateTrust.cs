@@ -1,0 +1,5 @@
+internal static class UpdateTrust
+{
+    internal const string PublicKey = "<RSAKeyValue><Modulus>2NwJswGkaERazXPt0PlUfJqwUqXuspiZ3OlUkmrTKAZbFRgY5sUcEFBuTt5LQyCmeocZ8bpQMw8859dw1NIlxEbiUwWaTxKE7ZILPcgVyHWCfqOeo9rk/YCsyhjRo4IEuEOnbkwEHfOyudhy2QWWnokTLw01JeoWDPj/ikQttCF7iB1SQci+g4e71JmvVnxb/eYuNo9wc7a8hRES7AgFUPDSxOyyBSTqLZdO35fhEG2fqezwojbspu5zosTvNTEwqKSciy4xNXlANZuDi0XBipdwltPV5jHyeS/6NhDqe/6ONGvOOsd8gKOymj8jaqdoHlPXz95oTMv7AlMHxlRRopJUH0mcerGhr6WMcu2y9TzyAtTGm5his+Hh3+q9CVRPkD2GUc9B8TjxqlAuCVg94fjIm0Z36UY7tMTY4hCzrlDA4uEQhiTDNe1nesWye34Zy95ycW9Sq3FnuH+DeL0Xwl3AfCpFI1LS0r7EyzQnlbmJvmEb3PZlT61PVkopnOwh</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    internal const string Feed = "https://updates.example/stable.json";
+}
