@@ -170,6 +170,21 @@ internal sealed class AccessClient : IDisposable
             Write(state);
         }
     }
+    // Only a build that needs registration can be without a session: then this PC must hold one.
+    internal bool HasSession{get{if(!LicenseClient.RegistrationRequired)return true;try{using(var licenses=new LicenseClient(stateRoot))return licenses.IsRegisteredOffline();}catch{return false;}}}
+    // Refreshes this PC's licence registration, when it holds one, at the licence server.
+    internal async Task HeartbeatAsyncCore()
+    {
+        if(!File.Exists(Path.Combine(stateRoot,"license-v1","state.dpapi")))return;
+        try{using(var licenses=new LicenseClient(stateRoot)){if(licenses.IsRegisteredOffline())await licenses.RefreshRegistrationAsync();}}
+        catch(Exception ex){Report("heartbeat-"+ex.GetType().Name);}
+    }
+    internal Task<AccessResult> ReadStatusAsync(){return CheckAsync(false);}
+    internal void OpenStatus(AccessResult status,bool signup)
+    {
+        string text=status.allowed?"이용 상태: "+status.status:"이용 확인이 필요합니다: "+status.status;
+        System.Windows.Forms.MessageBox.Show(signup?"새 사용자 등록 후 "+text:text,"STEP CAM",System.Windows.Forms.MessageBoxButtons.OK,System.Windows.Forms.MessageBoxIcon.Information);
+    }
     public void Dispose(){stop.Cancel();http.Dispose();}
 }
 internal sealed class LicenseApiException:Exception{internal readonly int Status;internal LicenseApiException(int status,string message):base(message){Status=status;}}

@@ -189,6 +189,13 @@ internal sealed class UpdateClient : IDisposable {
         }
     }
 
+    // The page's view of the update state right now.
+    internal object Message() {
+        if (pending != null) return new { type = "app-update", state = "ready", version = pending.release.version, message = "업데이트 설치" };
+        if (available != null) return new { type = "app-update", state = "available", version = available.version, message = "업데이트 v" + available.version };
+        return new { type = "app-update", state = busy ? "checking" : "latest", message = busy ? "새 버전 확인 중…" : "최신 버전입니다." };
+    }
+
     public void Dispose() {
         stop.Cancel();
         http.Dispose();

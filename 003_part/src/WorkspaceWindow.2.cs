@@ -113,11 +113,11 @@ internal sealed partial class WorkspaceWindow : Form {
                     return;
                 }
                 if (type == "access-register") {
-                    BeginInvoke((Action)(async () => await RegisterAccessAsync(data, false)));
+                    BeginInvoke((Action)(async () => await HandleLicenseAsync(data, false)));
                     return;
                 }
                 if (type == "access-export") {
-                    BeginInvoke((Action)(async () => await RegisterAccessAsync(data, true)));
+                    BeginInvoke((Action)(async () => await HandleLicenseAsync(data, true)));
                     return;
                 }
                 if (type == "close") {

@@ -38,21 +38,18 @@ internal sealed partial class WorkspaceWindow : Form
             hooks.core.Settings.AreBrowserAcceleratorKeysEnabled = false;
             hooks.core.Settings.IsZoomControlEnabled = false;
             hooks.core.Settings.AreHostObjectsAllowed = false;
-            hooks.core.NavigationStarting += OnNavigationStarting;
-            hooks.core.NewWindowRequested += OnNewWindowRequested;
-            hooks.core.WindowCloseRequested += OnWindowCloseRequested;
+            hooks.core.NavigationStarting += KeepNavigationLocal;
+            hooks.core.NewWindowRequested += BlockNewWindow;
+            hooks.core.WindowCloseRequested += CloseRequested;
             hooks.core.DownloadStarting += DownloadStarting;
-            hooks.core.PermissionRequested += OnPermissionRequested;
-            hooks.core.ProcessFailed += OnProcessFailed;
-            hooks.core.WebMessageReceived += hooks.OnWebMessageReceived;
-            hooks.core.GetDevToolsProtocolEventReceiver("Runtime.exceptionThrown").DevToolsProtocolEventReceived += OnScriptException;
+            hooks.core.PermissionRequested += AllowLocalDownloads;
+            hooks.core.ProcessFailed += BrowserProcessFailed;
+            ConnectWorkspaceBridge(hooks.core);
+            hooks.core.GetDevToolsProtocolEventReceiver("Runtime.exceptionThrown").DevToolsProtocolEventReceived += ScriptErrorReceived;
             hooks.core.NavigationCompleted += hooks.OnNavigationCompleted;
             await hooks.core.AddScriptToExecuteOnDocumentCreatedAsync("window.STEP_CAM_DESKTOP=true;window.STEP_CAM_ACCESS_REQUIRED=true;window.STEP_CAM_NATIVE_SAVE_NAMES=true;window.STEP_CAM_NATIVE_PROJECT_OPEN=true;window.STEP_CAM_NATIVE_OPEN_SAVED_NC=true;");
             await hooks.core.AddScriptToExecuteOnDocumentCreatedAsync("window.STEP_CAM_LANGUAGE=" + new JavaScriptSerializer().Serialize(LanguagePreferences.Read(state)) + ";");
             await hooks.core.AddScriptToExecuteOnDocumentCreatedAsync("window.STEP_CAM_MANUAL_HIDDEN=" + (LanguagePreferences.ManualHidden(state) ? "true" : "false") + ";");
-            hooks.core.Navigate(baseUrl);
-            prepared = true;
-            watch.Start();
             log("WebView2 전용 창 준비 · " + hooks.core.Environment.BrowserVersionString);
         }
         catch (WebView2RuntimeNotFoundException)
@@ -65,9 +62,24 @@ internal sealed partial class WorkspaceWindow : Form
         }
     }
 
+    // Browser hooks that InitializeBrowserAsync wires: the first successful navigation reveals the window.
+    private sealed class WebViewHooks
+    {
+        internal WorkspaceWindow owner;
+        internal CoreWebView2 core;
+
+        internal void OnNavigationCompleted(object sender, CoreWebView2NavigationCompletedEventArgs e)
+        {
+            if (e.IsSuccess)
+            {
+                owner.ShowReady();
+            }
+        }
+    }
+
     private async void CheckForUpdates()
     {
-        await updater.CheckAsync(force: false);
+        await updater.CheckAsync(manual: false);
     }
 
     private async void RunSmokeTest()
@@ -83,7 +95,7 @@ internal sealed partial class WorkspaceWindow : Form
         }
         using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, new Uri(new Uri(baseUrl), "api/access-state")))
         {
-            request.Headers.Add("X-CAM-Token", token);
+            request.Headers.Add("X-StepCam-Session", token);
             request.Headers.Add("X-Access-Guard", accessGuardToken);
             request.Content = new StringContent(new JavaScriptSerializer().Serialize(new { certificate = result.certificate, installation = result.installation, revision = result.revision, lastSeen = result.lastSeen }), Encoding.UTF8, "application/json");
             using (HttpResponseMessage response = await http.SendAsync(request))

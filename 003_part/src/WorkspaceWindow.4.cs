@@ -14,42 +14,6 @@ using Microsoft.Web.WebView2.WinForms;
 
 internal sealed partial class WorkspaceWindow : Form
 {
-	private async Task OpenProjectAsync()
-	{
-		if (openingProject || closing)
-		{
-			return;
-		}
-		openingProject = true;
-		try
-		{
-			try
-			{
-				string path;
-				using (OpenFileDialog dialog = ProjectFileDialogs.Open(LanguagePreferences.Read(state) == "en"))
-				{
-					if (dialog.ShowDialog(this) != DialogResult.OK)
-					{
-						ProjectOpenResult(false, null);
-						return;
-					}
-					path = dialog.FileName;
-				}
-				await ProjectFileDialogs.UploadAsync(baseUrl, token, path);
-				projectPath = path;
-				ProjectOpenResult(true, null);
-			}
-			catch (Exception ex)
-			{
-				ProjectOpenResult(false, ex.Message);
-			}
-		}
-		finally
-		{
-			openingProject = false;
-		}
-	}
-
 	private async void CaptureUpdateScreen()
 	{
 		await Task.Delay(250);
@@ -74,39 +38,6 @@ internal sealed partial class WorkspaceWindow : Form
 		{
 			Close();
 		}
-	}
-
-	private async Task ShutdownBackendAsync()
-	{
-		try
-		{
-			if (string.IsNullOrEmpty(token))
-			{
-				string page = await http.GetStringAsync(baseUrl);
-				Match match = Regex.Match(page, "window.CAM_TOKEN='([^']+)'");
-				if (match.Success)
-				{
-					token = match.Groups[1].Value;
-				}
-			}
-			if (!string.IsNullOrEmpty(token))
-			{
-				using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Post, baseUrl + "api/close"))
-				{
-					request.Headers.Add("X-CAM-Token", token);
-					request.Content = new StringContent("{}", Encoding.UTF8, "application/json");
-					using (HttpResponseMessage response = await http.SendAsync(request))
-					{
-						response.EnsureSuccessStatusCode();
-					}
-				}
-			}
-		}
-		catch (Exception ex)
-		{
-			log("종료 요청: " + ex.Message);
-		}
-		await Task.Run(() => dc());
 	}
 
 	private async void WorkspaceWindow_FormClosing(object sender, FormClosingEventArgs e)

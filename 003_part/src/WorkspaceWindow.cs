@@ -228,11 +228,9 @@ internal sealed partial class WorkspaceWindow : Form {
     /// first page load already sees them.
     /// </summary>
     private async Task PrepareAsync() {
-        // WebView2 keeps its profile data under the user state folder.
-        var environment = await CoreWebView2Environment.CreateAsync(
-            null,
-            Path.Combine(state, "WebView2"));
-        await view.EnsureCoreWebView2Async(environment);
+        // The browser set-up reports its own failure; without a core there is nothing to prepare.
+        await InitializeBrowserAsync();
+        if (view.CoreWebView2 == null) return;
         // The health response body, trimmed of whitespace, is the session token. A non-success
         // status stops preparation with an exception before any navigation.
         using (var response = await http.GetAsync(
@@ -259,7 +257,7 @@ internal sealed partial class WorkspaceWindow : Form {
             // leaves accessKnown false, so a later missing session does not close the window.
             if (!string.IsNullOrEmpty(currentAccess.guardToken)) {
                 accessKnown = true;
-                await ApplyAccessAsync(currentAccess);
+                await ApplyGuardAsync(currentAccess);
             }
         } finally {
             if (access != null) access.Dispose();
@@ -271,7 +269,6 @@ internal sealed partial class WorkspaceWindow : Form {
             e.Handled = true;
             if (IsLocal(e.Uri)) view.CoreWebView2.Navigate(e.Uri);
         };
-        view.CoreWebView2.DownloadStarting += DownloadStarting;
         // These helpers exist on every document before its own scripts run. Each one only posts a
         // typed message to the host and fills in defaults, such as the filename 'downloaded-file',
         // a false open flag and an empty messages list.
@@ -340,7 +337,7 @@ internal sealed partial class WorkspaceWindow : Form {
                 // A guard message first applies the posted state. Then 'change' forces a fresh
                 // access check, and 'logout' asks the engine to log out before the window closes.
                 if (update != null && update.type == "guard") {
-                    await ApplyAccessAsync(update);
+                    await ApplyGuardAsync(update);
                     if (update.action == "change") await CheckAccessAsync(true);
                     if (update.action == "logout") {
                         // A non-success logout reply throws from EnsureSuccessStatusCode and the
@@ -493,7 +490,7 @@ internal sealed partial class WorkspaceWindow : Form {
     /// When signup is required, this method waits on the guard dialog before anything is posted;
     /// outside tests it then opens the access status.
     /// </summary>
-    private async Task ApplyAccessAsync(AccessResult result) {
+    private async Task ApplyGuardAsync(AccessResult result) {
         log("보호 상태 수신: guard=" + (result.guardToken == null ? "없음" : "있음") + " signup=" + result.signupRequired);
         if (result.signupRequired) {
             await new GuardDialog(http, state, result, 1).WaitForNewUserLockAsync();
@@ -844,14 +841,13 @@ internal sealed partial class WorkspaceWindow : Form {
     }
 
     /// <summary>
-    /// With no pending update, a forced check runs first. A null result stops here, and any type
-    /// other than ready disables the page's saveUpdate button for 3000 ms instead of installing.
+    /// With no pending update, the available one is downloaded first. When that yields nothing, the
+    /// page's saveUpdate button is disabled for 3000 ms instead of installing.
     /// </summary>
     private async Task InstallUpdateAsync() {
         if (pendingUpdate == null) {
-            var result = await updater.CheckAsync(true);
-            if (result == null) return;
-            if (result.type != "ready") {
+            pendingUpdate = await updater.DownloadAsync();
+            if (pendingUpdate == null) {
                 view.CoreWebView2.ExecuteScriptAsync(
                     "document.getElementById('saveUpdate').disabled=true;" +
                     "setTimeout(function(){document.getElementById('saveUpdate').disabled=false;},3000);");
@@ -1101,6 +1097,40 @@ internal sealed partial class WorkspaceWindow : Form {
             "window.stepCamSurfacesForTest(" + new JavaScriptSerializer().Serialize(testDirectory) + ")");
         Directory.CreateDirectory(Path.Combine(testDirectory, "results"));
         File.WriteAllText(Path.Combine(testDirectory, "results", "surface-ui.json"), text, new UTF8Encoding(false));
+    }
+
+    private async Task SafetyUiTestAsync() {
+        if (string.IsNullOrEmpty(testDirectory)) throw new InvalidOperationException("안전 화면 확인은 자동 검사에서만 실행합니다.");
+        await WaitForUiAsync("window.stepCamDesktopReady===true&&window.stepCamSimulation&&window.stepCamSimulation.traceReady===true");
+        string text = await view.CoreWebView2.ExecuteScriptAsync(
+            "window.stepCamSafetyForTest(" + new JavaScriptSerializer().Serialize(testDirectory) + ")");
+        Directory.CreateDirectory(Path.Combine(testDirectory, "results"));
+        File.WriteAllText(Path.Combine(testDirectory, "results", "safety-ui.json"), text, new UTF8Encoding(false));
+    }
+
+    private async Task UpdateUiTestAsync() {
+        if (string.IsNullOrEmpty(testDirectory)) throw new InvalidOperationException("업데이트 화면 확인은 자동 검사에서만 실행합니다.");
+        await WaitForUiAsync("window.stepCamDesktopReady===true&&window.stepCamSimulation&&window.stepCamSimulation.traceReady===true");
+        string text = await view.CoreWebView2.ExecuteScriptAsync(
+            "window.stepCamUpdateForTest(" + new JavaScriptSerializer().Serialize(testDirectory) + ")");
+        Directory.CreateDirectory(Path.Combine(testDirectory, "results"));
+        File.WriteAllText(Path.Combine(testDirectory, "results", "update-ui.json"), text, new UTF8Encoding(false));
+    }
+
+    /// <summary>
+    /// Tells the page and, outside automated checks, the user that the session is locked; data goes
+    /// with it to the page when given.
+    /// </summary>
+    private void NotifyLocked(string message, Dictionary<string, object> data) {
+        log("보호 잠금 · " + message);
+        if (!closing && !view.IsDisposed && view.CoreWebView2 != null) {
+            view.CoreWebView2.PostWebMessageAsJson(new JavaScriptSerializer().Serialize(new {
+                type = "access-locked",
+                message = message,
+                data = data
+            }));
+        }
+        if (string.IsNullOrEmpty(testDirectory)) MessageBox.Show(this, message, "STEP CAM", MessageBoxButtons.OK, MessageBoxIcon.Warning);
     }
 
     /// <summary>
