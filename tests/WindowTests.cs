@@ -145,8 +145,7 @@ public class WindowTests {
 
     [Fact]
     public void J6_language_and_guide_preferences_are_saved_and_given_to_the_page_at_the_next_start() {
-        var desktop = new Desktop();
-        using (desktop.Start()) {
+        using (var desktop = new Desktop().Start()) {
             Assert.Equal("\"ko\"", desktop.Evaluate("window.STEP_CAM_LANGUAGE"));
             desktop.Evaluate("(s=>{s.value='en';s.dispatchEvent(new Event('change'))})(document.getElementById('languageSelect'))");
             Assert.Equal(true, desktop.WaitForMessage("language-result")["saved"]);
@@ -154,8 +153,9 @@ public class WindowTests {
             Assert.Equal(true, desktop.WaitForMessage("manual-preference-result")["saved"]);
             desktop.Evaluate("chrome.webview.postMessage({type:'language-change',language:'fr'})");
             Assert.Equal(false, desktop.WaitForMessage("language-result", 2)["saved"]);
-        }
-        using (desktop.Start()) {
+            desktop.Click("close");
+            desktop.AssertExits();
+            desktop.Start();
             Assert.Equal("\"en\"", desktop.Evaluate("window.STEP_CAM_LANGUAGE"));
             Assert.Equal("true", desktop.Evaluate("window.STEP_CAM_MANUAL_HIDDEN"));
         }
