@@ -107,11 +107,11 @@ internal sealed class Desktop : IDisposable {
         return Messages(type)[count - 1];
     }
 
-    // Answers the dialog that has the focus: types the text, then Return.
-    internal static void Answer(string text, int delay = 1500) {
+    // Answers the dialog that has the focus: types the text, then the key.
+    internal static void Answer(string text, int delay = 1500, string key = "Return") {
         Thread.Sleep(delay);
         if (text != "") Run("xdotool", "type --delay 5 \"" + text + "\"");
-        Run("xdotool", "key Return");
+        Run("xdotool", "key " + key);
     }
 
     private static void Run(string program, string arguments) {

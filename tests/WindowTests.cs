@@ -90,7 +90,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J3_an_unreadable_project_reaches_the_page_and_a_message_box() {
+    public void J3_an_unreadable_or_cancelled_open_reaches_the_page() {
         string temp = Support.TempDirectory();
         string broken = Path.Combine(temp, "broken.stepcam");
         File.WriteAllBytes(broken, new byte[] { 0xff, 0xfe, 0x00, 0x01 });
@@ -101,7 +101,9 @@ public class WindowTests {
             Assert.Equal(false, result["ok"]);
             Assert.Contains("Could not read project broken.stepcam", (string)result["error"]);
             Desktop.Answer("");
-            Assert.False(desktop.Process.HasExited);
+            desktop.Click("openProject");
+            Desktop.Answer("", 1500, "Escape");
+            Assert.Equal("파일 선택을 취소했습니다.", desktop.WaitForMessage("project-open-result", 2)["error"]);
         }
     }
 

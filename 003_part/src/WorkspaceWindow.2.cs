@@ -126,7 +126,7 @@ internal sealed partial class WorkspaceWindow : Form {
                 }
                 if (type == "open-project") {
                     BeginInvoke((Action)(async delegate {
-                        await OpenProjectAsync();
+                        await OpenProjectFromPageAsync();
                     }));
                     return;
                 }

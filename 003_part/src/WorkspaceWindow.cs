@@ -311,20 +311,7 @@ internal sealed partial class WorkspaceWindow : Form {
                     return;
                 }
                 if (request != null && request.type == "open-project-dialog") {
-                    // A cancelled file dialog arrives as OperationCanceledException and is
-                    // reported to the page without a message box. Other failures, including an
-                    // open already in progress, are logged, reported and shown to the user.
-                    try { await OpenProjectAsync(); }
-                    catch (OperationCanceledException) { ProjectOpenResult(false, "파일 선택을 취소했습니다."); }
-                    catch (Exception ex) {
-                        log("작업 파일 열기 실패 · " + ex);
-                        ProjectOpenResult(false, ex.Message);
-                        MessageBox.Show(
-                            ex.Message,
-                            "STEP CAM 작업 파일 열기",
-                            MessageBoxButtons.OK,
-                            MessageBoxIcon.Warning);
-                    }
+                    await OpenProjectFromPageAsync();
                     return;
                 }
                 if (request != null && request.type == "diagnostics-export") {
@@ -756,6 +743,26 @@ internal sealed partial class WorkspaceWindow : Form {
             log("작업 파일 열기 완료 · " + projectPath);
         } finally {
             openingProject = false;
+        }
+    }
+
+    /// <summary>
+    /// An open that the page asked for, by either message protocol.
+    /// </summary>
+    private async Task OpenProjectFromPageAsync() {
+        // A cancelled file dialog arrives as OperationCanceledException and is
+        // reported to the page without a message box. Other failures, including an
+        // open already in progress, are logged, reported and shown to the user.
+        try { await OpenProjectAsync(); }
+        catch (OperationCanceledException) { ProjectOpenResult(false, "파일 선택을 취소했습니다."); }
+        catch (Exception ex) {
+            log("작업 파일 열기 실패 · " + ex);
+            ProjectOpenResult(false, ex.Message);
+            MessageBox.Show(
+                ex.Message,
+                "STEP CAM 작업 파일 열기",
+                MessageBoxButtons.OK,
+                MessageBoxIcon.Warning);
         }
     }
 
