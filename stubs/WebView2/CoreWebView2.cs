@@ -265,9 +265,6 @@ public class CoreWebView2 {
             NewWindowRequested?.Invoke(this, opening);
             if (opening.Handled) CloseOpenedPagesAsync();
             break;
-        case "Page.javascriptDialogOpening":
-            OnDialog(p);
-            break;
         case "Runtime.bindingCalled":
             if (Convert.ToString(p["name"]) != BindingName) break;
             WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(Convert.ToString(p["payload"]), documentUrl));
@@ -329,19 +326,6 @@ public class CoreWebView2 {
         } catch (Exception) {
             // The browser is closing.
         }
-    }
-
-    /// <summary>A headless page waits for alert, confirm, prompt and beforeunload until answered.</summary>
-    private void OnDialog(Dictionary<string, object> p) {
-        string type = Convert.ToString(p["type"]);
-        DialogResult answer = MessageBox.Show(
-            Convert.ToString(p["message"]),
-            documentUrl,
-            type == "alert" ? MessageBoxButtons.OK : MessageBoxButtons.OKCancel);
-        connection.SendAsync("Page.handleJavaScriptDialog", new {
-            accept = answer == DialogResult.OK,
-            promptText = p.ContainsKey("defaultPrompt") ? Convert.ToString(p["defaultPrompt"]) : ""
-        });
     }
 
     /// <summary>

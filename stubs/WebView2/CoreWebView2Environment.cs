@@ -19,24 +19,12 @@ public class WebView2RuntimeNotFoundException : Exception {
 }
 
 public class CoreWebView2EnvironmentOptions {
-    /// <summary>
-    /// targetCompatibleBrowserVersion and allowSingleSignOnUsingOSPrimaryAccount have no Chromium
-    /// equivalent and are accepted only so calls written for the real SDK compile.
-    /// </summary>
-    public CoreWebView2EnvironmentOptions(
-        string additionalBrowserArguments = null,
-        string language = null,
-        string targetCompatibleBrowserVersion = null,
-        bool allowSingleSignOnUsingOSPrimaryAccount = false) {
+    public CoreWebView2EnvironmentOptions(string additionalBrowserArguments = null) {
         AdditionalBrowserArguments = additionalBrowserArguments;
-        Language = language;
     }
 
     /// <summary>Extra Chromium switches, separated by spaces.</summary>
     public string AdditionalBrowserArguments { get; set; }
-
-    /// <summary>Passed to Chromium as --lang.</summary>
-    public string Language { get; set; }
 }
 
 public class CoreWebView2Environment {
@@ -54,8 +42,7 @@ public class CoreWebView2Environment {
     internal bool OwnsUserDataFolder { get; private set; }
 
     /// <summary>
-    /// browserExecutableFolder, or the WEBVIEW2_BROWSER_EXECUTABLE_FOLDER variable, names a folder
-    /// holding chromium; otherwise /usr/bin/chromium or chromium on PATH is used. Without a user
+    /// browserExecutableFolder names a folder holding chromium; otherwise /usr/bin/chromium or chromium on PATH is used. Without a user
     /// data folder a temporary one is used and deleted when the browser is closed.
     /// </summary>
     public static async Task<CoreWebView2Environment> CreateAsync(
@@ -78,7 +65,6 @@ public class CoreWebView2Environment {
             "--disable-background-networking", "--disable-component-update", "--disable-sync",
             "--remote-debugging-port=0", Quote("--user-data-dir=" + environment.UserDataFolder)
         };
-        if (options != null && !string.IsNullOrEmpty(options.Language)) arguments.Add(Quote("--lang=" + options.Language));
         if (options != null && options.AdditionalBrowserArguments != null) {
             arguments.AddRange(options.AdditionalBrowserArguments.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
         }
@@ -167,7 +153,6 @@ public class CoreWebView2Environment {
     }
 
     private static string FindBrowser(string folder) {
-        if (string.IsNullOrEmpty(folder)) folder = System.Environment.GetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER");
         var names = new[] { "chromium", "chromium-browser" };
         IEnumerable<string> candidates;
         if (!string.IsNullOrEmpty(folder)) {

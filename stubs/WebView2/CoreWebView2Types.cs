@@ -13,21 +13,7 @@ public enum CoreWebView2ProcessFailedKind { BrowserProcessExited = 0, RenderProc
 
 public enum CoreWebView2PermissionState { Default = 0, Allow = 1, Deny = 2 }
 
-public enum CoreWebView2PermissionKind {
-    UnknownPermission = 0,
-    Microphone = 1,
-    Camera = 2,
-    Geolocation = 3,
-    Notifications = 4,
-    OtherSensors = 5,
-    ClipboardRead = 6,
-    MultipleAutomaticDownloads = 7,
-    FileReadWrite = 8,
-    Autoplay = 9,
-    LocalFonts = 10,
-    MidiSystemExclusiveMessages = 11,
-    WindowManagement = 12
-}
+public enum CoreWebView2PermissionKind { UnknownPermission = 0, MultipleAutomaticDownloads = 7 }
 
 /// <summary>
 /// Kept for the application to set. Headless Chromium has no DevTools switch for these: it shows

@@ -177,11 +177,6 @@ public class WebView2 : Control {
 
     protected override void OnKeyDown(KeyEventArgs e) {
         base.OnKeyDown(e);
-        // Headless Chromium has its own clipboard, so a paste inserts the desktop clipboard's text.
-        if (e.Control && e.KeyCode == Keys.V && Clipboard.ContainsText()) {
-            Send("Input.insertText", new { text = Clipboard.GetText() });
-            return;
-        }
         SendKey("rawKeyDown", e);
     }
 
