@@ -141,7 +141,5 @@ internal sealed class Desktop : IDisposable {
         if (socket != null) socket.Dispose();
         if (Process != null && !Process.HasExited) { Process.Kill(); Process.WaitForExit(5000); }
         foreach (int pid in Helpers()) try { using (var helper = Process.GetProcessById(pid)) helper.Kill(); } catch (ArgumentException) { } catch (InvalidOperationException) { }
-        Thread.Sleep(500);
-        try { Directory.Delete(Home, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
     }
 }

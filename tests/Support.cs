@@ -9,9 +9,18 @@ using System.Text;
 internal static class Support {
     internal static readonly string Out = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(typeof(Support).Assembly.Location), "..", "..", "out"));
 
+    private static readonly List<string> temporary = new List<string>();
+
+    static Support() {
+        AppDomain.CurrentDomain.ProcessExit += delegate {
+            foreach (string path in temporary) try { Directory.Delete(path, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
+        };
+    }
+
     internal static string TempDirectory() {
         string path = Path.Combine(Path.GetTempPath(), "stepcam-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(path);
+        temporary.Add(path);
         return path;
     }
 

@@ -25,6 +25,10 @@ public class WindowTests {
             Assert.StartsWith("\"?desktopToken=", desktop.Evaluate("location.search"));
             WaitForLog(desktop, "전용 작업 창 표시 완료");
             Assert.Contains("보호 상태 수신: guard=있음", Log(desktop));
+            string origin = desktop.Evaluate("location.origin");
+            desktop.Evaluate("location.href='http://127.0.0.2:9/elsewhere'");
+            Thread.Sleep(1000);
+            Assert.Equal(origin, desktop.Evaluate("location.origin"));
         }
     }
 
