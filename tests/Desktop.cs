@@ -45,7 +45,7 @@ internal sealed class Desktop : IDisposable {
         string port = Path.Combine(State, "WebView2", "DevToolsActivePort");
         var wait = Stopwatch.StartNew();
         while (true) {
-            Assert.False(Process.HasExited, "StepCam exited early");
+            if (Process.HasExited) Assert.True(false, "StepCam exited early (" + Process.ExitCode + ", " + Directory.Exists(Home) + "): " + (File.Exists(Output) ? File.ReadAllText(Output) : ""));
             Assert.True(wait.Elapsed.TotalSeconds < 60, "no workspace page");
             try {
                 string address = "http://127.0.0.1:" + File.ReadAllLines(port)[0].Trim();
@@ -107,15 +107,30 @@ internal sealed class Desktop : IDisposable {
         return Messages(type)[count - 1];
     }
 
-    // Answers the dialog that has the focus: types the text, then the key.
-    internal static void Answer(string text, int delay = 1500, string key = "Return") {
-        Thread.Sleep(delay);
+    // Answers the dialog that has the focus once the screen shows that many named windows (the
+    // window and its dialog): types the text, then the key.
+    internal static void Answer(string text, string key = "Return", int windows = 2) {
+        var wait = Stopwatch.StartNew();
+        while (NamedWindows() < windows) {
+            Assert.True(wait.Elapsed.TotalSeconds < 30, "no dialog to answer");
+            Thread.Sleep(200);
+        }
+        Thread.Sleep(500);
         if (text != "") Run("xdotool", "type --delay 5 \"" + text + "\"");
         Run("xdotool", "key " + key);
+        for (int i = 0; i < 20 && NamedWindows() >= windows; i++) Thread.Sleep(100);
     }
 
-    private static void Run(string program, string arguments) {
-        using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardError = true })) process.WaitForExit();
+    private static int NamedWindows() {
+        return Run("xdotool", "search --onlyvisible --name .").Split('\n').Count(line => line.Trim() != "");
+    }
+
+    private static string Run(string program, string arguments) {
+        using (var process = Process.Start(new ProcessStartInfo(program, arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true })) {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
     }
 
     // Processes whose command line names this session's state folder: the engine and the browser.

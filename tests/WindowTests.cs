@@ -38,7 +38,7 @@ public class WindowTests {
         Directory.Delete(Path.Combine(install, "runtime"), true);
         using (var desktop = new Desktop()) {
             desktop.Start("", false, install);
-            Desktop.Answer("");
+            Desktop.Answer("", "Return", 1);
             desktop.AssertExits();
             Assert.Equal(1, desktop.Process.ExitCode);
             Assert.Contains("시작 실패 · 가공 엔진을 시작하지 못했습니다.", Log(desktop));
@@ -86,7 +86,7 @@ public class WindowTests {
         string project = Support.Write(Path.Combine(temp, "part.stepcam"), "{\"schema\":1,\"name\":\"part\"}");
         using (var desktop = new Desktop()) {
             desktop.Start("--project '" + project + "'");
-            Desktop.Answer(project, 3000);
+            Desktop.Answer(project);
             Assert.Equal(true, desktop.WaitForMessage("project-open-result")["ok"]);
             Assert.Contains(project, (string)desktop.Messages("project-opened")[0]["startup"]);
             desktop.WaitFor("window.stepCamSimulation.traceReady===true");
@@ -106,7 +106,7 @@ public class WindowTests {
             Assert.Contains("Could not read project broken.stepcam", (string)result["error"]);
             Desktop.Answer("");
             desktop.Click("openProject");
-            Desktop.Answer("", 1500, "Escape");
+            Desktop.Answer("", "Escape");
             Assert.Equal("파일 선택을 취소했습니다.", desktop.WaitForMessage("project-open-result", 2)["error"]);
         }
     }
@@ -307,7 +307,7 @@ public class WindowTests {
         using (var desktop = new Desktop()) {
             desktop.Start("", true, install);
             desktop.Click("close");
-            Desktop.Answer("", 3000);
+            Desktop.Answer("");
             Thread.Sleep(1000);
             Assert.False(desktop.Process.HasExited);
             Assert.True(desktop.EngineRunning());
