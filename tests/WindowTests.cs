@@ -46,6 +46,16 @@ public class WindowTests {
     }
 
     [Fact]
+    public void J1_an_engine_status_failure_after_the_health_check_ends_the_start_with_its_message() {
+        using (var desktop = new Desktop(true)) {
+            desktop.Start("", false, EngineAnswering("/api/update/status", 500, "engine status broken"));
+            desktop.AssertExits();
+            Assert.Contains("시작 실패 · 작업 화면을 준비하지 못했습니다. engine status broken", Log(desktop));
+            Assert.False(desktop.EngineRunning());
+        }
+    }
+
+    [Fact]
     public void J2_saves_a_project_and_an_nc_file_into_the_check_folder_and_opens_the_nc_when_asked() {
         using (var desktop = new Desktop(true).Start()) {
             desktop.Click("saveProject");
@@ -295,15 +305,7 @@ public class WindowTests {
     // The stand-in engine is never busy: this install's engine answers busy to the quit check.
     [Fact]
     public void J11_a_busy_engine_keeps_the_window_open() {
-        string install = Support.CopyOut();
-        File.Move(Path.Combine(install, "app.py"), Path.Combine(install, "engine.py"));
-        Support.Write(Path.Combine(install, "app.py"), string.Join("\n",
-            "import os, sys",
-            "sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))",
-            "import engine",
-            "get = engine.Handler.do_GET",
-            "engine.Handler.do_GET = lambda self: self.send(200, '{\"busy\":true}') if self.path == '/api/quit-status' else get(self)",
-            "engine.main()", ""));
+        string install = EngineAnswering("/api/quit-status", 200, "{\"busy\":true}");
         using (var desktop = new Desktop()) {
             desktop.Start("", true, install);
             desktop.Click("close");
@@ -337,6 +339,20 @@ public class WindowTests {
             Assert.Equal("false", evidence["failed"]);
             Assert.Equal(1, desktop.Process.ExitCode);
         }
+    }
+
+    // A copy of out/ whose engine gives this one reply to GET path and answers the rest as usual.
+    private static string EngineAnswering(string path, int status, string body) {
+        string install = Support.CopyOut();
+        File.Move(Path.Combine(install, "app.py"), Path.Combine(install, "engine.py"));
+        Support.Write(Path.Combine(install, "app.py"), string.Join("\n",
+            "import os, sys",
+            "sys.path.insert(0, os.path.dirname(os.path.abspath(__file__)))",
+            "import engine",
+            "get = engine.Handler.do_GET",
+            "engine.Handler.do_GET = lambda self: self.send(" + status + ", " + Json(body) + ") if self.path == '" + path + "' else get(self)",
+            "engine.main()", ""));
+        return install;
     }
 
     private static int FreePort() {

@@ -66,7 +66,11 @@ internal sealed partial class WorkspaceWindow : Form {
         await InstallUpdateAsync();
     }
     private async void PrepareInBackground() {
-        await PrepareAsync();
+        try {
+            await PrepareAsync();
+        } catch (Exception ex) {
+            startupFailed("작업 화면을 준비하지 못했습니다. " + ex.Message);
+        }
     }
     private void ConnectWorkspaceBridge(CoreWebView2 core) {
         core.WebMessageReceived += delegate(object sender, CoreWebView2WebMessageReceivedEventArgs e) {

@@ -189,8 +189,10 @@ internal sealed partial class WorkspaceWindow : Form {
             }
         };
         // WebView2 needs a window handle, so PrepareAsync runs on Shown rather than in the
-        // constructor.
-        Shown += async delegate { await PrepareAsync(); };
+        // constructor. A failed preparation ends the start through startupFailed.
+        Shown += async delegate {
+            try { await PrepareAsync(); } catch (Exception ex) { startupFailed("작업 화면을 준비하지 못했습니다. " + ex.Message); }
+        };
         FormClosing += ClosingAsync;
         // Both timers stop first, so no tick can touch the clients, the view or the engine objects
         // after they are released; the job and the process are released last.
