@@ -341,6 +341,33 @@ public class WindowTests {
         }
     }
 
+    [Fact]
+    public void J12_the_smoke_sequence_on_an_idle_page_records_its_result_and_closes_with_the_engine() {
+        using (var desktop = new Desktop(true)) {
+            File.WriteAllText(Path.Combine(desktop.TestDirectory, ".delete-ui-test-request"), "");
+            File.WriteAllText(Path.Combine(desktop.TestDirectory, "wait-for-automation.json"), "{}");
+            desktop.Environment["STEP_CAM_PROBE_CLIPS"] = "1";
+            desktop.Start();
+            desktop.Evaluate(SmokePage);
+            desktop.AssertExits(60);
+            Assert.False(File.Exists(Path.Combine(desktop.TestDirectory, "results", "fail.json")), "the run failed: " + Log(desktop));
+            Assert.Equal(0, desktop.Process.ExitCode);
+            Assert.Equal("null", File.ReadAllText(Path.Combine(desktop.TestDirectory, "results", "clips.json")));
+            Assert.Contains("\"clips\":true", File.ReadAllText(Path.Combine(desktop.TestDirectory, "result.json")));
+            Assert.False(desktop.EngineRunning());
+        }
+    }
+
+    // The page's test functions as far as the delete check's path needs them; the page stays idle.
+    private const string SmokePage =
+        "(()=>{Object.assign(window.stepCamSimulation,{restoreRunning:false,authoritativeWorkspace:true,last:{totalMs:1}," +
+        "stepCamNewStateProof:()=>[false,1],stepCamNewStateLoggingProof:()=>true,stepCamSaveStateProof:()=>[true,1,2]," +
+        "restoreStatusKey:()=>'idle',selectClipOnlyForTest:()=>new Promise(r=>setTimeout(r,20)),setLayoutForTest:()=>0," +
+        "stepCamSmokeDownloadPath:()=>'',stepCamDownloadProof:()=>[true],stepCamPauseForTest:()=>0," +
+        "setProjectProofTimingForTest:()=>0,isCutting:()=>false,cycleRunning:()=>false});" +
+        "window.stepCamStableSimulation=()=>({frames:95});window.stepCamSafetyForTest=()=>({ok:true});" +
+        "window.stepCamSimulation.traceReady=true})()";
+
     // A copy of out/ whose engine gives this one reply to GET path and answers the rest as usual.
     private static string EngineAnswering(string path, int status, string body) {
         string install = Support.CopyOut();

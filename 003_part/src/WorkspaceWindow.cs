@@ -1209,8 +1209,9 @@ internal sealed partial class WorkspaceWindow : Form {
             log("시뮬레이션 95수 확인");
             if (string.IsNullOrEmpty(testDirectory)) return;
             // Clip probing is optional and switched on by an environment variable. The script
-            // queues answers for the page's confirm mock, then selects a series of clips, and the
-            // result text, parsed as a JSON string, is saved as clips.json.
+            // queues answers for the page's confirm mock, then selects a series of clips. It is
+            // asynchronous, so it runs through Runtime.evaluate, which awaits its promise, and the
+            // string it resolves to is saved as clips.json.
             if (!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("STEP_CAM_PROBE_CLIPS"))) {
                 string expression = @"(async function(){
 const confirmMock = window.__stepCamNativeConfirmMock;
@@ -1232,10 +1233,13 @@ await window.stepCamSimulation.selectClipOnlyForTest({flow:'out-of-type',first:8
 await window.stepCamSimulation.selectClipOnlyForTest({flow:'out-of-type',first:9});
 await window.stepCamSimulation.selectClipOnlyForTest({flow:'out-of-type',first:11});
 return JSON.stringify(null);})();";
-                string text = await view.CoreWebView2.ExecuteScriptAsync(expression);
+                string text = await view.CoreWebView2.CallDevToolsProtocolMethodAsync(
+                    "Runtime.evaluate",
+                    new JavaScriptSerializer().Serialize(new { expression = expression, awaitPromise = true, returnByValue = true }));
+                var evaluated = new JavaScriptSerializer().Deserialize<Dictionary<string, Dictionary<string, object>>>(text);
                 File.WriteAllText(
                     Path.Combine(testDirectory, "results", "clips.json"),
-                    new JavaScriptSerializer().Deserialize<string>(text),
+                    (string)evaluated["result"]["value"],
                     new UTF8Encoding(false));
             }
             // The save-state proof returns an array holding whether the state changed, the old
@@ -1291,10 +1295,11 @@ return JSON.stringify(null);})();";
                 "window.stepCamSimulation.stepCamPauseForTest()");
             await view.CoreWebView2.ExecuteScriptAsync(
                 "window.stepCamSimulation.setProjectProofTimingForTest(3000,15000)");
-            // close records whether the page is cutting or running a cycle at this moment. Only
-            // then does the loop below wait, up to 120000 ms, for the engine to exit.
+            // close records whether the page is idle, neither cutting nor running a cycle, at this
+            // moment, so that the engine grants the close. Only then does the loop below wait, up
+            // to 120000 ms, for the engine to exit.
             bool close = await view.CoreWebView2.ExecuteScriptAsync(
-                "window.stepCamSimulation.isCutting() || window.stepCamSimulation.cycleRunning()") == "true";
+                "window.stepCamSimulation.isCutting() || window.stepCamSimulation.cycleRunning()") != "true";
             // requestingClose stops the timer from closing on engine exit by itself while this
             // method waits.
             requestingClose = true;
