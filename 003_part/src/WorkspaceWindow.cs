@@ -1364,8 +1364,9 @@ return JSON.stringify(null);})();";
             string failPath = Path.Combine(root, "fail.json");
             // probeName drops the leading characters when they match the ui-test folder under the
             // state directory followed by a separator; otherwise the whole test path is kept.
-            string probeName = testDirectory.Length > 28 && testDirectory.Substring(0, 28) == Path.Combine(state,"ui-test")+Path.DirectorySeparatorChar
-                ? testDirectory.Substring(28) : testDirectory;
+            string probePrefix = Path.Combine(state,"ui-test")+Path.DirectorySeparatorChar;
+            string probeName = testDirectory.Length > probePrefix.Length && testDirectory.StartsWith(probePrefix, StringComparison.Ordinal)
+                ? testDirectory.Substring(probePrefix.Length) : testDirectory;
             string processProbe = Path.Combine(testDirectory, "processes.json");
             string processPath = Path.Combine(root, "ui-processes.json");
             if (File.Exists(processProbe)) {
