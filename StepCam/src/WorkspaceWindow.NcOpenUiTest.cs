@@ -18,10 +18,10 @@ internal sealed partial class WorkspaceWindow : Form {
         if (defaults != "true") throw new Exception("저장 후 열기 기본 체크/표시 실패");
         await view.ExecuteScriptAsync("window.__ncSaveReplies=[];window.chrome.webview.addEventListener('message',e=>{if(e.data?.type==='download-result')window.__ncSaveReplies.push(e.data);});document.querySelector('#download').click()");
         await WaitForUiAsync("window.__ncSaveReplies.length===1&&window.__ncSaveReplies[0].ok&&window.__ncSaveReplies[0].opened");
-        var json=new JavaScriptSerializer();
+        var serializer=new JavaScriptSerializer();
         var lines=File.ReadAllLines(ncPath,Encoding.UTF8);
         if(lines.Length!=1)throw new Exception("체크된 NC 열기 횟수 오류");
-        var reply=json.Deserialize<Dictionary<string,object>>(lines[0]);
+        var reply=serializer.Deserialize<Dictionary<string,object>>(lines[0]);
         string savedPath=Convert.ToString(reply["path"]);
         using(var request=new HttpRequestMessage(HttpMethod.Get,new Uri(new Uri(baseUrl),"api/nc"))) {
             request.Headers.Add("X-CAM-Token",token);
@@ -33,6 +33,6 @@ internal sealed partial class WorkspaceWindow : Form {
         await WaitForUiAsync("window.__ncSaveReplies.length===2&&window.__ncSaveReplies[1].ok&&!window.__ncSaveReplies[1].opened");
         if(File.ReadAllLines(ncPath,Encoding.UTF8).Length!=1)throw new Exception("체크 해제 후 파일이 열렸습니다.");
         await view.ExecuteScriptAsync("document.querySelector('#openSavedNC').checked=true");
-        File.WriteAllText(Path.Combine(testDirectory,"nc-open-ui.json"),json.Serialize(new {phase="PASS",defaults=5,default_open=true,close_blocked_save=1}),Encoding.UTF8);
+        File.WriteAllText(Path.Combine(testDirectory,"nc-open-ui.json"),serializer.Serialize(new {phase="PASS",defaults=5,default_open=true,close_blocked_save=1}),Encoding.UTF8);
     }
 }

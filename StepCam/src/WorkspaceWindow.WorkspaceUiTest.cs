@@ -11,15 +11,15 @@ using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
 
 internal sealed partial class WorkspaceWindow : Form {
-  async Task Test(){
-    using(var r=new HttpRequestMessage(HttpMethod.Get,new Uri(new Uri(baseUrl),"api/workspace"))){
-      r.Headers.Add("X-CAM-Token",token);
-      using(var s=await http.SendAsync(r)){
-        s.EnsureSuccessStatusCode();
-        var j=new JavaScriptSerializer();
-        var m=j.Deserialize<Dictionary<string,object>>(await s.Content.ReadAsStringAsync());
-        var w=m["workspace"] as Dictionary<string,object>;
-        if(w==null||!w.ContainsKey("simulation")||w["simulation"]==null||m["result"]==null)throw new Exception("모의가공 저장 상태가 있는 테스트 작업 필요");
+  async Task RunWorkspaceUiTestAsync(){
+    using(var request=new HttpRequestMessage(HttpMethod.Get,new Uri(new Uri(baseUrl),"api/workspace"))){
+      request.Headers.Add("X-CAM-Token",token);
+      using(var response=await http.SendAsync(request)){
+        response.EnsureSuccessStatusCode();
+        var serializer=new JavaScriptSerializer();
+        var reply=serializer.Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync());
+        var workspace=reply["workspace"] as Dictionary<string,object>;
+        if(workspace==null||!workspace.ContainsKey("simulation")||workspace["simulation"]==null||reply["result"]==null)throw new Exception("모의가공 저장 상태가 있는 테스트 작업 필요");
       }
     }
     if(await view.ExecuteScriptAsync("document.querySelector('#simulationPanel').hidden&&!document.querySelector('#download').disabled")!="true")throw new Exception("모의가공 저장 작업의 일반 화면 시작/툴패스 복원 실패");
@@ -59,7 +59,7 @@ internal sealed partial class WorkspaceWindow : Form {
     await Task.Delay(150);
     using(var img=File.Create(Path.Combine(testDirectory,"소재미사용_표시체크켬.png")))await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,img);
     await view.ExecuteScriptAsync("document.querySelector('#clearViewportSelection').click();document.querySelector('#pathFamily').value='parallel';document.querySelector('#pathFamily').dispatchEvent(new Event('change'));document.querySelector('[name=stepover]').value='2';document.querySelector('[name=stepover]').dispatchEvent(new Event('input',{bubbles:true}));document.querySelector('#generate').click()");
-    for(int i=0;i<600&&(string)await view.ExecuteScriptAsync("!document.querySelector('#simulate').disabled")!="true";i++)await Task.Delay(100);
+    for(int i=0;i<600&&await view.ExecuteScriptAsync("!document.querySelector('#simulate').disabled")!="true";i++)await Task.Delay(100);
     await WaitForUiAsync("!document.querySelector('#simulate').disabled");
     await view.ExecuteScriptAsync("document.querySelector('#simulate').click()");
     await WaitForUiAsync("!document.querySelector('#simulationPanel').hidden&&!document.querySelector('#stockEnabled').checked&&document.querySelector('#showStock').checked");
@@ -75,14 +75,14 @@ internal sealed partial class WorkspaceWindow : Form {
     await Task.Delay(150);
     using(var shot=File.Create(Path.Combine(testDirectory,"간단경로_밝게.png")))await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,shot);
     await view.ExecuteScriptAsync("document.querySelector('#generate').click()");
-    for(int i=0;i<600&&(string)await view.ExecuteScriptAsync("!document.querySelector('#simulate').disabled")!="true";i++)await Task.Delay(100);
+    for(int i=0;i<600&&await view.ExecuteScriptAsync("!document.querySelector('#simulate').disabled")!="true";i++)await Task.Delay(100);
     await WaitForUiAsync("!document.querySelector('#simulate').disabled");
-    using(var r=new HttpRequestMessage(HttpMethod.Get,new Uri(new Uri(baseUrl),"api/result"))){
-      r.Headers.Add("X-CAM-Token",token);
-      using(var s=await http.SendAsync(r)){
-        s.EnsureSuccessStatusCode();
-        var m=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(await s.Content.ReadAsStringAsync());
-        var stats=m["stats"] as Dictionary<string,object>;
+    using(var request=new HttpRequestMessage(HttpMethod.Get,new Uri(new Uri(baseUrl),"api/result"))){
+      request.Headers.Add("X-CAM-Token",token);
+      using(var response=await http.SendAsync(request)){
+        response.EnsureSuccessStatusCode();
+        var reply=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(await response.Content.ReadAsStringAsync());
+        var stats=reply["stats"] as Dictionary<string,object>;
         var extension=stats["path_extension"] as Dictionary<string,object>;
         if(!Convert.ToBoolean(extension["enabled"])||Convert.ToDouble(extension["length"])!=0.2||Convert.ToInt32(extension["extended_ends"])<=0)throw new Exception("Native path extension did not reach the CAM engine");
       }
@@ -98,8 +98,8 @@ internal sealed partial class WorkspaceWindow : Form {
       await view.ExecuteScriptAsync("document.querySelector('nav [data-tab="+tabs[k]+"]').click()"+(selectors[k]==""?"":";document.querySelector('#setup-"+selectors[k]+"').click()"));
       await Task.Delay(120);
       await WaitForUiAsync("[...document.querySelectorAll('[data-panel=\""+tabs[k]+"\"] [data-menu-card]')].filter(e=>e.getClientRects().length).every(e=>{const s=getComputedStyle(e),r=e.getBoundingClientRect(),p=document.querySelector('#settings').getBoundingClientRect();return parseFloat(s.borderLeftWidth)>=4&&s.borderLeftStyle==='solid'&&r.right<=p.right&&r.left>=p.left})");
-      string n="메뉴구분_"+tabs[k]+(selectors[k]==""?"":"_"+selectors[k])+".png";
-      using(var shot=File.Create(Path.Combine(testDirectory,n)))await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,shot);
+      string name="메뉴구분_"+tabs[k]+(selectors[k]==""?"":"_"+selectors[k])+".png";
+      using(var shot=File.Create(Path.Combine(testDirectory,name)))await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png,shot);
     }
     File.WriteAllText(Path.Combine(testDirectory,"workspace-ui.json"),"{\"status\":\"PASS\",\"checks\":21,\"menu_cards\":true,\"extension_default_checked\":true,\"restart_simulation_closed\":true,\"cached_toolpath_restored\":true,\"origin_pick_auto\":true,\"origin_labels\":true,\"simulation_stock_checkbox\":true,\"playback_with_stock_hidden\":true,\"stock_usage_invalidates_result\":true,\"stock_usage_separate_from_visibility\":true,\"recalculated_without_stock\":true,\"light_dark_persistent\":true,\"compact_four_step_cards\":true,\"native_path_extension\":true}");
   }

@@ -241,15 +241,13 @@ internal sealed partial class WorkspaceWindow : Form {
             if (!response.IsSuccessStatusCode) throw new InvalidOperationException("가공 엔진 상태 확인 실패");
             token = (await response.Content.ReadAsStringAsync()).Trim();
         }
-        // Inside this block the local named access is the HTTP response; it hides the AccessClient
-        // field of the same name.
         HttpRequestMessage accessRequest = null;
-        HttpResponseMessage access = null;
+        HttpResponseMessage accessResponse = null;
         try {
             accessRequest = new HttpRequestMessage(HttpMethod.Get, baseUrl + "/api/update/status");
             accessRequest.Headers.Add("X-StepCam-Session", token);
-            access = await http.SendAsync(accessRequest, HttpCompletionOption.ResponseHeadersRead);
-            string accessText = await access.Content.ReadAsStringAsync();
+            accessResponse = await http.SendAsync(accessRequest, HttpCompletionOption.ResponseHeadersRead);
+            string accessText = await accessResponse.Content.ReadAsStringAsync();
             UpdateStatus currentAccess = null;
             // A body that is not an update status, such as an error reply, becomes an exception
             // carrying the text that Updates.ReadError extracts from it.
@@ -262,7 +260,7 @@ internal sealed partial class WorkspaceWindow : Form {
                 await ApplyGuardAsync(currentAccess);
             }
         } finally {
-            if (access != null) access.Dispose();
+            if (accessResponse != null) accessResponse.Dispose();
             if (accessRequest != null) accessRequest.Dispose();
         }
         // Every new-window request is cancelled. Local addresses load in this same view, and any
@@ -499,7 +497,7 @@ internal sealed partial class WorkspaceWindow : Form {
             guardToken = result.guardToken ?? "",
             monitoringReady = result.monitoringReady,
             currentUser = result.currentUser ?? "",
-            users = result.users ?? new System.Collections.Generic.List<string>(),
+            users = result.users ?? new List<string>(),
             reason = result.reason ?? ""
         }));
     }
@@ -1019,9 +1017,9 @@ internal sealed partial class WorkspaceWindow : Form {
         string afterJson = await view.CoreWebView2.ExecuteScriptAsync(
             "window.stepCamSimulation.stepCamNewStateProof()");
         var after = new JavaScriptSerializer().Deserialize<object[]>(afterJson);
-        string after2Json = await view.CoreWebView2.ExecuteScriptAsync(
+        string saveStateJson = await view.CoreWebView2.ExecuteScriptAsync(
             "window.stepCamSimulation.stepCamSaveStateProof()");
-        var after2 = new JavaScriptSerializer().Deserialize<object[]>(after2Json);
+        var saveState = new JavaScriptSerializer().Deserialize<object[]>(saveStateJson);
         string restoreKey = await view.CoreWebView2.ExecuteScriptAsync(
             "window.stepCamSimulation.restoreStatusKey()");
         Directory.CreateDirectory(Path.Combine(testDirectory, "results"));
@@ -1031,7 +1029,7 @@ internal sealed partial class WorkspaceWindow : Form {
                 before = before,
                 after = Convert.ToBoolean(after[0]),
                 restoreKey = restoreKey,
-                afterChanges = after2[0]
+                afterChanges = saveState[0]
             }),
             new UTF8Encoding(false));
     }
@@ -1321,16 +1319,16 @@ return JSON.stringify(null);})();";
             // preparation state, request files, the active mode button, process ids and the error
             // text.
             log("실제 동작 확인 실패 · " + ex);
-            string root = ExternalTestProof.Text(Path.Combine(testDirectory, "results"));
-            ExternalTestProof.Clean(root, "", "prepare");
-            string preparePath = Path.Combine(root, "prepare.json");
+            string resultsRoot = ExternalTestProof.Text(Path.Combine(testDirectory, "results"));
+            ExternalTestProof.Clean(resultsRoot, "", "prepare");
+            string preparePath = Path.Combine(resultsRoot, "prepare.json");
             string simulationPath = Path.Combine(testDirectory, "results", "simulation.json");
             // Preparation counts as started when prepare.json has content or the simulation result
             // holds a generation entry.
             var preparedEvidence = ExternalTestProof.Read(simulationPath) != ""
                 ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(ExternalTestProof.Read(simulationPath))
                 : new Dictionary<string, object>();
-            string descriptors = ExternalTestProof.Read(Path.Combine(root, "runner-descriptors.json"));
+            string descriptors = ExternalTestProof.Read(Path.Combine(resultsRoot, "runner-descriptors.json"));
             var descriptorEvidence = descriptors != "" ? new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(descriptors) : null;
             bool preparationStarted = ExternalTestProof.Read(preparePath) != "" ||
                                       preparedEvidence.ContainsKey("generation");
@@ -1340,7 +1338,7 @@ return JSON.stringify(null);})();";
             // Runner descriptors are written only when none were recorded yet and preparation had
             // started.
             if (!ExternalTestProof.IsRecord(descriptorEvidence) && preparation != null) {
-                ExternalTestProof.Write(Path.Combine(root, "runner-descriptors.json"), new JavaScriptSerializer().Serialize(new {
+                ExternalTestProof.Write(Path.Combine(resultsRoot, "runner-descriptors.json"), new JavaScriptSerializer().Serialize(new {
                     surfaces = ExternalTestProof.ComparisonSurfaces(),
                     clipPreview = AppIdentity.RequiredClipPreviewEvidence(),
                     vcarveExport = AppIdentity.RequiredVCarveEvidence()
@@ -1352,7 +1350,7 @@ return JSON.stringify(null);})();";
             foreach (string file in requests) {
                 string path = Path.Combine(testDirectory, file);
                 if (File.Exists(path)) {
-                    File.Copy(path, Path.Combine(root, Path.GetFileName(path)), true);
+                    File.Copy(path, Path.Combine(resultsRoot, Path.GetFileName(path)), true);
                     File.Delete(path);
                 }
             }
@@ -1361,14 +1359,14 @@ return JSON.stringify(null);})();";
             string buttons = await view.CoreWebView2.ExecuteScriptAsync(
                 "document.querySelector('#mode button.active') ? document.querySelector('#mode button.active').dataset.mode : '-'");
             long wait = new FileInfo(Path.Combine(testDirectory, "wait-for-automation.json")).Length;
-            string failPath = Path.Combine(root, "fail.json");
+            string failPath = Path.Combine(resultsRoot, "fail.json");
             // probeName drops the leading characters when they match the ui-test folder under the
             // state directory followed by a separator; otherwise the whole test path is kept.
             string probePrefix = Path.Combine(state,"ui-test")+Path.DirectorySeparatorChar;
             string probeName = testDirectory.Length > probePrefix.Length && testDirectory.StartsWith(probePrefix, StringComparison.Ordinal)
                 ? testDirectory.Substring(probePrefix.Length) : testDirectory;
             string processProbe = Path.Combine(testDirectory, "processes.json");
-            string processPath = Path.Combine(root, "ui-processes.json");
+            string processPath = Path.Combine(resultsRoot, "ui-processes.json");
             if (File.Exists(processProbe)) {
                 File.Copy(processProbe, processPath, true);
                 File.Delete(processProbe);
