@@ -10,7 +10,7 @@ internal sealed class UpdateClient : IDisposable {
     private readonly string directory;
     private readonly Uri feed;
     private readonly Action<object> notify;
-    private readonly System.Action<string> log;
+    private readonly Action<string> log;
     private readonly HttpClient http;
     internal UpdateRelease available;
     internal PendingUpdate pending;
@@ -19,7 +19,7 @@ internal sealed class UpdateClient : IDisposable {
     private FileStream cacheLease;
     private readonly CancellationTokenSource stop = new CancellationTokenSource();
 
-    internal UpdateClient(string state, Action<object> message, System.Action<string> writeLog) {
+    internal UpdateClient(string state, Action<object> message, Action<string> writeLog) {
         directory = Path.Combine(state, "updates");
         feed = UpdateProtocol.Feed();
         notify = message;
@@ -27,15 +27,14 @@ internal sealed class UpdateClient : IDisposable {
         http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false });
         http.Timeout = TimeSpan.FromMinutes(15);
         // 시작을 늦추지 않도록 임시폴더 정리는 백그라운드에서 한다.
-        if (!DistributionChannel.IsStore) Task.Run(new Func<Task>(CleanupAfterStartupAsync));
+        if (!DistributionChannel.IsStore) Task.Run(CleanupAfterStartupAsync);
     }
 
     private async Task CleanupAfterStartupAsync() {
         int[] waits = new int[] { 500, 1500, 4000, 10000 };
         try {
             for (int i = 0; i < waits.Length; i++) {
-                int delay = waits[i];
-                await Task.Delay(delay, stop.Token);
+                await Task.Delay(waits[i], stop.Token);
                 UpdateCache.Result removed = UpdateCache.Sweep(directory, AppDomain.CurrentDomain.BaseDirectory, true);
                 if (removed.files > 0) log("업데이트 임시파일 정리: " + removed.files + "개, " + removed.bytes + " bytes");
                 if (removed.status == "skipped" || (removed.status == "ok" && removed.retained.Count == 0)) break;
