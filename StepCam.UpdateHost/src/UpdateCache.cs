@@ -7,10 +7,10 @@ using System.Text.RegularExpressions;
 using System.Threading;
 
 internal static class UpdateCache {
-    internal static UpdateCache.Result Sweep(string updates, string install, bool apply) {
+    internal static Result Sweep(string updates, string install, bool apply) {
         using (FileStream lease = Lease(updates, 0)) {
             if (lease == null) {
-                UpdateCache.Result r = new UpdateCache.Result();
+                Result r = new Result();
                 r.status = "busy";
                 return r;
             }
@@ -21,14 +21,12 @@ internal static class UpdateCache {
     internal static FileStream Lease(string updates, int timeout) {
         Stopwatch wait = Stopwatch.StartNew();
         while (true) {
-            FileStream stream = null;
             try {
                 Directory.CreateDirectory(updates);
                 if (Linked(updates)) return null;
                 string file = Path.Combine(updates, ".cache-use.lock");
                 if (File.Exists(file) && Linked(file)) return null;
-                stream = new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
-                return stream;
+                return new FileStream(file, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
             } catch (IOException) {
                 if (wait.ElapsedMilliseconds >= timeout) return null;
             } catch (UnauthorizedAccessException) {
@@ -38,18 +36,18 @@ internal static class UpdateCache {
         }
     }
 
-    internal static UpdateCache.Result SweepLocked(string updates, string install, bool apply) {
-        UpdateCache.Result result = new UpdateCache.Result();
+    internal static Result SweepLocked(string updates, string install, bool apply) {
+        Result result = new Result();
         try {
             updates = Full(updates); install = Full(install);
             if (Path.GetFileName(updates) != "updates" || Linked(updates) || updates.Equals(install, StringComparison.OrdinalIgnoreCase)
                 || updates.StartsWith(install + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) return result;
             string last = Path.Combine(updates, "apply-result.json");
             if (!File.Exists(last) || Linked(last) || new FileInfo(last).Length > 262144) return result;
-            Dictionary<string, object> j = UpdateProtocol.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(last, Encoding.UTF8));
+            Dictionary<string, object> lastResult = UpdateProtocol.Json.Deserialize<Dictionary<string, object>>(File.ReadAllText(last, Encoding.UTF8));
             Version current = InstalledVersion(install);
-            if (!j.ContainsKey("status") || Convert.ToString(j["status"]) != "ok" ||
-                !j.ContainsKey("version") || UpdateProtocol.VersionOf(Convert.ToString(j["version"])) != current) return result;
+            if (!lastResult.ContainsKey("status") || Convert.ToString(lastResult["status"]) != "ok" ||
+                !lastResult.ContainsKey("version") || UpdateProtocol.VersionOf(Convert.ToString(lastResult["version"])) != current) return result;
             if (OtherHostRunning(updates)) { result.status = "busy"; return result; }
             result.status = apply ? "ok" : "preview";
             foreach (string directory in Directory.GetDirectories(updates)) {
@@ -137,8 +135,8 @@ internal static class UpdateCache {
         try {
             string marker = Path.Combine(directory, "install.marker");
             if (!File.Exists(marker) || Linked(marker) || new FileInfo(marker).Length > 1024) return false;
-            string[] m = File.ReadAllLines(marker); Version v;
-            if (m.Length < 3 || m[0] != "STEP CAM installer v1" || !TryVersion(m[2], out v) || v > current || InstalledVersion(directory) > current) return false;
+            string[] lines = File.ReadAllLines(marker); Version version;
+            if (lines.Length < 3 || lines[0] != "STEP CAM installer v1" || !TryVersion(lines[2], out version) || version > current || InstalledVersion(directory) > current) return false;
             HashSet<string> allowed = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             foreach (string name in new string[] {"StepCam.exe", "StepCam.UpdateHost.exe", "StepCam.exe.config", "WebView2Loader.dll", "Uninstall.exe", "install.marker", "실행.cmd", "파일연결.cmd",
                 "사용방법.md", "NSIS-LICENSE.txt", "Mastercam_기능기준.md", "검증결과.txt", "경로_검토결과.md",
@@ -148,8 +146,8 @@ internal static class UpdateCache {
                 "startup_ui.py", "waterline.py"}) allowed.Add(name);
             foreach (string file in Directory.GetFiles(directory)) if (!allowed.Contains(Path.GetFileName(file))) return false;
             foreach (string child in Directory.GetDirectories(directory)) {
-                string n = Path.GetFileName(child);
-                if (n != "runtime" && n != "desktop" && n != "web" && n != "__pycache__") return false;
+                string name = Path.GetFileName(child);
+                if (name != "runtime" && name != "desktop" && name != "web" && name != "__pycache__") return false;
             }
             return CollectBackup(directory, files);
         } catch (IOException) { return false; } catch (UnauthorizedAccessException) { return false; }
@@ -165,7 +163,7 @@ internal static class UpdateCache {
         return true;
     }
 
-    private static void DeleteFile(string file, bool apply, UpdateCache.Result result) {
+    private static void DeleteFile(string file, bool apply, Result result) {
         try {
             if (Linked(file) || Linked(Path.GetDirectoryName(file))) { result.retained.Add(Path.GetFileName(file) + ": link"); return; }
             long size = new FileInfo(file).Length;
@@ -174,12 +172,12 @@ internal static class UpdateCache {
         } catch (IOException) { result.retained.Add(Path.GetFileName(file) + ": busy"); }
         catch (UnauthorizedAccessException) { result.retained.Add(Path.GetFileName(file) + ": protected"); }
     }
-    private static void DeleteEmptyTree(string directory, UpdateCache.Result result) {
+    private static void DeleteEmptyTree(string directory, Result result) {
         if (Linked(directory)) return;
         foreach (string child in Directory.GetDirectories(directory)) DeleteEmptyTree(child, result);
         DeleteEmpty(directory, true, result);
     }
-    private static void DeleteEmpty(string directory, bool apply, UpdateCache.Result result) {
+    private static void DeleteEmpty(string directory, bool apply, Result result) {
         if (!apply || Linked(directory)) return;
         try { Directory.Delete(directory, false); result.directories++; } catch (IOException) {} catch (UnauthorizedAccessException) {}
     }
