@@ -19,7 +19,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J1_starts_the_engine_and_shows_the_workspace_with_its_session() {
+    public void Starts_the_engine_and_shows_the_workspace_with_its_session() {
         using (var desktop = new Desktop().Start()) {
             Assert.True(desktop.EngineRunning());
             Assert.StartsWith("\"?desktopToken=", desktop.Evaluate("location.search"));
@@ -33,7 +33,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J1_a_missing_engine_ends_the_start_with_its_message() {
+    public void A_missing_engine_ends_the_start_with_its_message() {
         string install = Support.CopyOut();
         Directory.Delete(Path.Combine(install, "runtime"), true);
         using (var desktop = new Desktop()) {
@@ -46,7 +46,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J1_an_engine_status_failure_after_the_health_check_ends_the_start_with_its_message() {
+    public void An_engine_status_failure_after_the_health_check_ends_the_start_with_its_message() {
         using (var desktop = new Desktop(true)) {
             desktop.Start("", false, EngineAnswering("/api/update/status", 500, "engine status broken"));
             desktop.AssertExits();
@@ -56,7 +56,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J2_saves_a_project_and_an_nc_file_into_the_check_folder_and_opens_the_nc_when_asked() {
+    public void Saves_a_project_and_an_nc_file_into_the_check_folder_and_opens_the_nc_when_asked() {
         using (var desktop = new Desktop(true).Start()) {
             desktop.Click("saveProject");
             var project = desktop.WaitForMessage("download-result");
@@ -74,7 +74,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J2_the_save_dialog_takes_the_path_and_other_save_addresses_are_refused() {
+    public void The_save_dialog_takes_the_path_and_other_save_addresses_are_refused() {
         using (var desktop = new Desktop().Start()) {
             desktop.Evaluate("window.stepCamSaveDownload('http://127.0.0.1:1/api/project/save','x.stepcam',false)");
             var refused = desktop.WaitForMessage("download-result");
@@ -91,7 +91,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J3_the_startup_project_is_opened_through_the_dialog_and_the_engine() {
+    public void The_startup_project_is_opened_through_the_dialog_and_the_engine() {
         string temp = Support.TempDirectory();
         string project = Support.Write(Path.Combine(temp, "part.stepcam"), "{\"schema\":1,\"name\":\"part\"}");
         using (var desktop = new Desktop()) {
@@ -104,7 +104,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J3_an_unreadable_or_cancelled_open_reaches_the_page() {
+    public void An_unreadable_or_cancelled_open_reaches_the_page() {
         string temp = Support.TempDirectory();
         string broken = Path.Combine(temp, "broken.stepcam");
         File.WriteAllBytes(broken, new byte[] { 0xff, 0xfe, 0x00, 0x01 });
@@ -122,7 +122,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J4_the_diagnostics_zip_holds_information_logs_and_the_last_update_result() {
+    public void The_diagnostics_zip_holds_information_logs_and_the_last_update_result() {
         using (var desktop = new Desktop(true)) {
             Support.Write(Path.Combine(desktop.State, "updates", "apply-result.json"), "{\"status\":\"failed\"}");
             desktop.Start();
@@ -143,7 +143,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J5_a_writable_folder_becomes_the_download_folder_and_an_unwritable_one_warns() {
+    public void A_writable_folder_becomes_the_download_folder_and_an_unwritable_one_warns() {
         using (var desktop = new Desktop().Start()) {
             string folder = Path.Combine(desktop.Home, "Saved NC");
             desktop.Evaluate("document.getElementById('downloadFolder').value=" + Json(folder));
@@ -160,7 +160,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J6_language_and_guide_preferences_are_saved_and_given_to_the_page_at_the_next_start() {
+    public void Language_and_guide_preferences_are_saved_and_given_to_the_page_at_the_next_start() {
         using (var desktop = new Desktop().Start()) {
             Assert.Equal("\"ko\"", desktop.Evaluate("window.STEP_CAM_LANGUAGE"));
             desktop.Evaluate("(s=>{s.value='en';s.dispatchEvent(new Event('change'))})(document.getElementById('languageSelect'))");
@@ -178,7 +178,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J7_with_no_access_service_the_offline_result_reaches_the_engine_and_the_page() {
+    public void With_no_access_service_the_offline_result_reaches_the_engine_and_the_page() {
         using (var desktop = new Desktop().Start()) {
             var access = desktop.WaitForMessage("app-access");
             Assert.Equal(false, access["allowed"]);
@@ -190,7 +190,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J8_licence_codes_are_checked_and_with_no_licence_server_nothing_is_activated() {
+    public void Licence_codes_are_checked_and_with_no_licence_server_nothing_is_activated() {
         using (var desktop = new Desktop()) {
             desktop.Environment["MONO_REGISTRY_PATH"] = MachineRegistry(desktop.Home);
             desktop.Start();
@@ -216,7 +216,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J9_guard_changes_reach_the_page_and_logout_closes_the_window() {
+    public void Guard_changes_reach_the_page_and_logout_closes_the_window() {
         using (var desktop = new Desktop().Start()) {
             desktop.WaitForMessage("app-access");
             desktop.Evaluate("chrome.webview.postMessage({type:'guard',action:'change',currentUser:'kim',users:['kim']})");
@@ -231,7 +231,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J10_an_unreachable_feed_fails_the_check_and_install_with_nothing_available_stays_open() {
+    public void An_unreachable_feed_fails_the_check_and_install_with_nothing_available_stays_open() {
         using (var desktop = new Desktop().Start()) {
             WaitForLog(desktop, "업데이트 확인: ");
             desktop.Click("updateCheck");
@@ -246,7 +246,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J10_an_unsigned_test_feed_is_rejected_at_the_signature_check() {
+    public void An_unsigned_test_feed_is_rejected_at_the_signature_check() {
         var listener = new System.Net.HttpListener();
         int port = FreePort();
         listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
@@ -271,7 +271,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J10_old_update_files_are_swept_at_start() {
+    public void Old_update_files_are_swept_at_start() {
         using (var desktop = new Desktop()) {
             string updates = Path.Combine(desktop.State, "updates");
             Support.Write(Path.Combine(updates, "apply-result.json"), "{\"status\":\"ok\",\"version\":\"1.0.0\"}");
@@ -284,7 +284,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J11_closing_shuts_the_engine_down() {
+    public void Closing_shuts_the_engine_down() {
         using (var desktop = new Desktop().Start()) {
             desktop.Click("close");
             desktop.AssertExits();
@@ -294,7 +294,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J11_the_engine_exiting_closes_the_window() {
+    public void The_engine_exiting_closes_the_window() {
         using (var desktop = new Desktop().Start()) {
             foreach (int pid in desktop.Helpers()) if (File.ReadAllText("/proc/" + pid + "/cmdline").Contains("app.py")) System.Diagnostics.Process.GetProcessById(pid).Kill();
             desktop.AssertExits();
@@ -304,7 +304,7 @@ public class WindowTests {
 
     // The stand-in engine is never busy: this install's engine answers busy to the quit check.
     [Fact]
-    public void J11_a_busy_engine_keeps_the_window_open() {
+    public void A_busy_engine_keeps_the_window_open() {
         string install = EngineAnswering("/api/quit-status", 200, "{\"busy\":true}");
         using (var desktop = new Desktop()) {
             desktop.Start("", true, install);
@@ -318,7 +318,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J12_marker_files_act_and_the_smoke_sequence_records_its_failure_and_closes() {
+    public void Marker_files_act_and_the_smoke_sequence_records_its_failure_and_closes() {
         using (var desktop = new Desktop(true).Start()) {
             File.WriteAllText(Path.Combine(desktop.TestDirectory, "process-probe"), "");
             string processes = Path.Combine(desktop.TestDirectory, "processes.json");
@@ -342,7 +342,7 @@ public class WindowTests {
     }
 
     [Fact]
-    public void J12_the_smoke_sequence_on_an_idle_page_records_its_result_and_closes_with_the_engine() {
+    public void The_smoke_sequence_on_an_idle_page_records_its_result_and_closes_with_the_engine() {
         using (var desktop = new Desktop(true)) {
             File.WriteAllText(Path.Combine(desktop.TestDirectory, ".delete-ui-test-request"), "");
             File.WriteAllText(Path.Combine(desktop.TestDirectory, "wait-for-automation.json"), "{}");
