@@ -998,7 +998,7 @@ internal sealed partial class WorkspaceWindow : Form {
     private async Task DeleteUiTestAsync() {
         if (string.IsNullOrEmpty(testDirectory)) throw new InvalidOperationException("삭제 화면 확인은 자동 검사에서만 실행합니다.");
         // Options for the logging proof: not restored, with an expected count of 2.
-        var sync = new JavaScriptSerializer().Serialize(new { restored = false, expected = 2 });
+        var loggingOptions = new JavaScriptSerializer().Serialize(new { restored = false, expected = 2 });
         await WaitForUiAsync(
             "window.stepCamDesktopReady===true&&window.stepCamSimulation&&!" +
             "window.stepCamSimulation.restoreRunning&&" +
@@ -1012,7 +1012,7 @@ internal sealed partial class WorkspaceWindow : Form {
                 "window.stepCamSimulation.stepCamNewStateProof();"))[1]);
         if (wait <= 0) throw new InvalidOperationException("완료 전 새 작업 수정 경로가 닫혔습니다.");
         string logging = await view.CoreWebView2.ExecuteScriptAsync(
-            "window.stepCamSimulation.stepCamNewStateLoggingProof(" + sync + ")");
+            "window.stepCamSimulation.stepCamNewStateLoggingProof(" + loggingOptions + ")");
         await Task.Delay(wait + 250);
         string afterJson = await view.CoreWebView2.ExecuteScriptAsync(
             "window.stepCamSimulation.stepCamNewStateProof()");
@@ -1242,9 +1242,9 @@ return JSON.stringify(null);})();";
             }
             // The save-state proof returns an array holding whether the state changed, the old
             // frame and the new frame.
-            string steps = await view.CoreWebView2.ExecuteScriptAsync(
+            string saveState = await view.CoreWebView2.ExecuteScriptAsync(
                 "window.stepCamSimulation.stepCamSaveStateProof()");
-            var values = new JavaScriptSerializer().Deserialize<object[]>(steps);
+            var values = new JavaScriptSerializer().Deserialize<object[]>(saveState);
             bool changed = Convert.ToBoolean(values[0]);
             int oldFrame = Convert.ToInt32(values[1]);
             int newFrame = Convert.ToInt32(values[2]);
